@@ -78,6 +78,9 @@ namespace SELDABEX
             }
         }
      
+        // The timer and the worker threads log at the same moments; one write at a time keeps
+        // the file from being opened twice.
+        static object LogLock = new object();
         public static void AddLog(string logtxt,bool AddTime=false)
         {
             // Without AddTime the text is written exactly as given, with no timestamp and no line
@@ -85,7 +88,7 @@ namespace SELDABEX
             if(AddTime)
             logtxt =  DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+":"+ logtxt+"\r\n";
             System.Text.Encoding encoding = Encoding.GetEncoding("GB2312");
-            File.AppendAllText(LogFilePath, logtxt,encoding);
+            lock (LogLock) File.AppendAllText(LogFilePath, logtxt,encoding);
         }
 
         protected override void Dispose(bool disposing)
