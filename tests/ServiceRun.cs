@@ -26,13 +26,10 @@ namespace SELDABEX.Tests
             ProcessStartInfo info = new ProcessStartInfo("mono-service",
                 "--no-daemon -d:" + Dir + " -l:" + Dir + "/SolteFen.lock -m:SolteFen " + Dir + "/SolteFen.exe");
             info.UseShellExecute = false;
-            info.RedirectStandardOutput = true;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             info.EnvironmentVariables["PATH"] = Path.Combine(stubs, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
             info.EnvironmentVariables["IISRESET_STATE"] = IisState;
             service = Process.Start(info);
-            service.OutputDataReceived += (s, e) => { };
-            service.BeginOutputReadLine();
         }
 
         public string SettingsFile => Path.Combine(Dir, "Setting.txt");
