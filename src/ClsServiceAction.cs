@@ -7,6 +7,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace SELDABEX
@@ -21,6 +22,8 @@ namespace SELDABEX
         /// </summary>
         static int Tn = 0;
         static bool fg = false;
+        // Ticks arrive on pool threads and may overlap; one at a time keeps two walks from starting.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void DoAction(object sender, System.Timers.ElapsedEventArgs e)
         {
             IIS7Service.AddLog("开始执行服务:", true);
@@ -119,7 +122,7 @@ namespace SELDABEX
             {
                 //检查任务设置
                 //只保留一个备份任务，重新生成
-                Tms.Clear();
+                List<DateTimeSetting> ts = new List<DateTimeSetting>();
                 DateTimeSetting IISDTSet = new DateTimeSetting("IIS");
                 IISDTSet.Load();
                 DateTimeSetting MySqlDTSet = new DateTimeSetting("MySql");
@@ -129,10 +132,12 @@ namespace SELDABEX
                 DateTimeSetting bkDTSet = new DateTimeSetting("DoBackUp");
                 bkDTSet.Load();
 
-                Tms.Add(IISDTSet);
-                Tms.Add(MySqlDTSet);
-                Tms.Add(rePairDTSet);
-                Tms.Add(bkDTSet);
+                ts.Add(IISDTSet);
+                ts.Add(MySqlDTSet);
+                ts.Add(rePairDTSet);
+                ts.Add(bkDTSet);
+                // A walk in progress keeps the list it started on.
+                Tms = ts;
                 LoadThSetting = null;
             });
             LoadThSetting.Start();

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace SELDABEX.Tests
@@ -40,6 +41,26 @@ namespace SELDABEX.Tests
                 int reloaded = log.IndexOf(",5,分钟,MySql备份\r\n");
                 Assert.DoesNotContain(",1,天,IIS重启", svc.WaitFor("开始执行服务:", 2, reloaded).Substring(reloaded));
             }
+        }
+
+        [Fact]
+        public void ReloadsAndTicksAtTheSameMomentsLeaveTheWalkAndTheLogWorking()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "SolteFen-" + Guid.NewGuid().ToString("N"));
+            typeof(IIS7Service).GetField("ServicePath", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, dir);
+            for (int n = 0; n < 3000; n++)
+            {
+                ClsServiceAction.DoLoadSetting();
+                ClsServiceAction.DoAction(null, null);
+            }
+            Thread.Sleep(500);
+            ClsServiceAction.DoAction(null, null);
+            Thread.Sleep(500);
+            string log = File.ReadAllText(IIS7Service.LogFilePath, Encoding.GetEncoding("GB2312"));
+            Assert.EndsWith(":检测服务DoBackUp:01/01/0001 00:00:00,0,,\r\n", log);
+            File.Delete(IIS7Service.LogFilePath);
+            Directory.Delete(dir + @"\Log", true);
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
         }
 
         [Fact]
