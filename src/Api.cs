@@ -16,7 +16,7 @@ namespace SELDABEX
         /// </summary>
         [DllImport("shell32.dll", EntryPoint = "ExtractIconEx")]
         public static extern uint ExtractIconEx(
-        string lpszFile,int nIconIndex, int[] phiconLarge, int[] phiconSmall, uint nIcons);
+        string lpszFile,int nIconIndex, IntPtr[] phiconLarge, IntPtr[] phiconSmall, uint nIcons);
 
         //用于移动窗体
         public const Int32 WM_SYSCOMMAND = 0x0112;
