@@ -56,6 +56,7 @@ namespace SELDABEX
         /// 300 ms (about 4.5 s), for FastDomain rather than starting new threads.
         /// </summary>
         public static bool IsTesting = false;
+        static object TestingLock = new object();
         public static string FastDomain = "";
 
         /// <summary>
@@ -135,7 +136,11 @@ namespace SELDABEX
             // The first URL whose reply matched. The wait loop below ends as soon as it is set.
             string zkurl = "";
             int n1 = 0;
-            if (IsTesting)
+            // Reads and sets the flag in one step, so that of two callers arriving together only
+            // one runs the race and the other takes the waiting branch.
+            bool running;
+            lock (TestingLock) { running = IsTesting; IsTesting = true; }
+            if (running)
             {
                 // Polls at most 15 times, 300 ms apart, and stops early once the running race sets
                 // FastDomain.
@@ -149,9 +154,6 @@ namespace SELDABEX
             }
             else
             {
-                // Marks the race as running so that concurrent callers take the waiting branch
-                // above.
-                IsTesting = true;
                 // Number of probe threads not yet finished. Each thread decrements it on the way
                 // out, whether it matched, gave up or threw.
                 int n_Jsd = 0;
@@ -159,7 +161,7 @@ namespace SELDABEX
                 {
                     foreach (string urlf in csurla)
                     {
-                        n_Jsd++;
+                        Interlocked.Increment(ref n_Jsd);
                         // Starts one background thread per URL. The URL is passed as the thread
                         // argument xx, so each lambda works on its own address even though the
                         // loop variable changes.
@@ -229,7 +231,7 @@ namespace SELDABEX
                             { }
                             // Reached after a match, after four misses, or after an exception, so
                             // the wait loop below can count down in every case.
-                            n_Jsd--;
+                            Interlocked.Decrement(ref n_Jsd);
                         }
                         ));
                         // Background threads do not keep the process alive if it exits during a
@@ -335,7 +337,7 @@ namespace SELDABEX
                 string characterSet = "";
                 Request = WebRequest.Create(baseUri) as HttpWebRequest;
                 Request.Headers.Set("Accept-Language", "zh-cn");
-                Request.Headers.Set("Accept-Encoding", "gzip, deflate");
+                Request.Headers.Set("Accept-Encoding", "gzip");
                 Request.Accept = "text/html,application/xhtml+xml,application/xml;application/json, text/javascript, */*; q=0.01";
                 Request.ServicePoint.ConnectionLimit = 65536;
                 Request.ServicePoint.Expect100Continue = false;
