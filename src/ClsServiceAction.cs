@@ -87,7 +87,7 @@ namespace SELDABEX
                 {
                     if(s.StartsWith("IIS重启"))clsIISWebService.IISReStart(false);
                     if (s.StartsWith("IIS开启")) clsIISWebService.IISStart(false);
-                    if (s.StartsWith("IIS关闭")) clsIISWebService.IISSop(true);
+                    if (s.StartsWith("IIS关闭")) clsIISWebService.IISStop(true);
                 }
                 catch (Exception E) 
                 {

@@ -20,7 +20,7 @@ namespace SELDABEX
             IISReset("/start", force);
         }
 
-        public static void IISSop(bool force)
+        public static void IISStop(bool force)
         {
             IISReset("/stop", force);
         }
