@@ -1,7 +1,7 @@
 /*
  * Runs the scheduled tasks. Every timer tick calls DoAction, which starts one worker thread that
- * walks Tms and passes each enabled task to the handler chosen by the prefix of its ActionString.
- * DoLoadSetting rebuilds Tms on its own thread, at load time and whenever evDbChange fires. Each
+ * walks Tasks and passes each enabled task to the handler chosen by the prefix of its ActionString.
+ * DoLoadSetting rebuilds Tasks on its own thread, at load time and whenever evDbChange fires. Each
  * thread is guarded by a static field that is non-null while it runs, so a tick or reload arriving
  * meanwhile is dropped, not queued.
  */
@@ -14,13 +14,13 @@ namespace SELDABEX
 {
     class ClsServiceAction
     {
-        static List<DateTimeSetting> Tms = new List<DateTimeSetting>();
+        static List<DateTimeSetting> Tasks = new List<DateTimeSetting>();
         static Thread ActionThread = null;
         /// <summary>
         /// Counts ticks so that every 60th tick, about once a minute at the one-second interval,
         /// writes a heartbeat log line.
         /// </summary>
-        static int Tn = 0;
+        static int TickCount = 0;
         static bool fg = false;
         // Ticks arrive on pool threads and may overlap; one at a time keeps two walks from starting.
         [MethodImpl(MethodImplOptions.Synchronized)]
@@ -35,7 +35,7 @@ namespace SELDABEX
             ActionThread = new Thread(() =>
             {
                 //检查任务种类哪些符合条件
-                foreach (DateTimeSetting t in Tms)
+                foreach (DateTimeSetting t in Tasks)
                 {
                     IIS7Service.AddLog(string.Format("检测服务{0}:{1},{2},{3},{4}", t.Name, t.StartTime.ToString(), t.SplitNum, t.SplitUnit, t.ActionString),true);
                     if (!t.IsEnable) { 
@@ -61,11 +61,11 @@ namespace SELDABEX
                 ActionThread = null;
             });
             ActionThread.Start();
-            Tn++;
-            if (Tn == 60) 
+            TickCount++;
+            if (TickCount == 60) 
             {
                 IIS7Service.AddLog("后台服务正常",true);
-                Tn = 0;
+                TickCount = 0;
             }
             // The time measured covers only starting the worker thread, not the walk itself.
             IIS7Service.AddLog(string.Format("执行服务用时{0}ms\r\n",(DateTime.Now-dt).TotalMilliseconds),true);
@@ -137,7 +137,7 @@ namespace SELDABEX
                 ts.Add(rePairDTSet);
                 ts.Add(bkDTSet);
                 // A walk in progress keeps the list it started on.
-                Tms = ts;
+                Tasks = ts;
                 LoadThSetting = null;
             });
             LoadThSetting.Start();
