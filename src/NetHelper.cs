@@ -70,12 +70,12 @@ namespace SELDABEX
         public static string url_Login => GetUrl("url_Login", true);
         public static string UpdateUriAddress => GetUrl("UpdateUriAddress", true);
 
-        static string GetUrl(string Name, bool userFastDomain = true)
+        static string GetUrl(string Name, bool useFastDomain = true)
         {
             if (urlList.Count < 1) LoadUrl();
             if (urlList.ContainsKey(Name) && urlList[Name] != null)
             {
-                if (userFastDomain) return FastDomain + urlList[Name];
+                if (useFastDomain) return FastDomain + urlList[Name];
                 else return urlList[Name];
             }
             else return "";
@@ -132,10 +132,10 @@ namespace SELDABEX
             }
             // Best time so far in milliseconds. It starts at int.MaxValue, so the first matching
             // reply always beats it.
-            double zdys = 2147483647;
+            double bestMs = int.MaxValue;
             // The first URL whose reply matched. The wait loop below ends as soon as it is set.
-            string zkurl = "";
-            int n1 = 0;
+            string firstUrl = "";
+            int polls = 0;
             // Reads and sets the flag in one step, so that of two callers arriving together only
             // one runs the race and the other takes the waiting branch.
             bool running;
@@ -144,9 +144,9 @@ namespace SELDABEX
             {
                 // Polls at most 15 times, 300 ms apart, and stops early once the running race sets
                 // FastDomain.
-                while (FastDomain == "" && n1 < 15)
+                while (FastDomain == "" && polls < 15)
                 {
-                    n1++;
+                    polls++;
                     Thread.Sleep(300);
                 }
                 Console.WriteLine(FastDomain);
@@ -156,17 +156,17 @@ namespace SELDABEX
             {
                 // Number of probe threads not yet finished. Each thread decrements it on the way
                 // out, whether it matched, gave up or threw.
-                int n_Jsd = 0;
+                int probesLeft = 0;
                 try
                 {
                     foreach (string urlf in csurla)
                     {
-                        Interlocked.Increment(ref n_Jsd);
+                        Interlocked.Increment(ref probesLeft);
                         // Starts one background thread per URL. The URL is passed as the thread
-                        // argument xx, so each lambda works on its own address even though the
+                        // argument url, so each lambda works on its own address even though the
                         // loop variable changes.
-                        Thread zdfc = new Thread(new ParameterizedThreadStart
-                        ((xx) =>
+                        Thread probe = new Thread(new ParameterizedThreadStart
+                        ((url) =>
                         {
                             int n = 0;
                             try
@@ -184,36 +184,35 @@ namespace SELDABEX
                                     // FetchText reports failures as "异常:" text. That text does not
                                     // contain tz, so a failure counts as a missed attempt rather
                                     // than ending the thread.
-                                    string str = FetchText( xx.ToString());
+                                    string str = FetchText( url.ToString());
                                     Console.WriteLine(str);
                                     if (str.Contains(tz))
                                     {
                                         stopw.Stop();
-                                        TimeSpan t = stopw.Elapsed;//  已执行的总时间               
-                                        double sljx = t.TotalMilliseconds;
-                                        // The first thread to match sets zkurl, zdys and
-                                        // FastDomain. A later, faster match only updates zdys and
-                                        // FastDomain and leaves zkurl unchanged.
-                                        if (zkurl == "")
+                                        double elapsedMs = stopw.Elapsed.TotalMilliseconds;//  已执行的总时间
+                                        // The first thread to match sets firstUrl, bestMs and
+                                        // FastDomain. A later, faster match only updates bestMs and
+                                        // FastDomain and leaves firstUrl unchanged.
+                                        if (firstUrl == "")
                                         {
-                                            if (zdys > sljx)
+                                            if (bestMs > elapsedMs)
                                             {
-                                                zdys = sljx;
+                                                bestMs = elapsedMs;
                                             }
-                                            zkurl = xx.ToString();
-                                            Uri dx = new Uri(xx.ToString());
-                                            FastDomain = dx.Scheme + "://" + dx.Host;
-                                            Console.WriteLine(FastDomain + "=" + zdys.ToString());
+                                            firstUrl = url.ToString();
+                                            Uri uri = new Uri(url.ToString());
+                                            FastDomain = uri.Scheme + "://" + uri.Host;
+                                            Console.WriteLine(FastDomain + "=" + bestMs.ToString());
                                             Console.WriteLine("");
                                         }
                                         else
                                         {
-                                            if (zdys > sljx)
+                                            if (bestMs > elapsedMs)
                                             {
-                                                zdys = sljx;
-                                                Uri dx = new Uri(xx.ToString());
-                                                FastDomain = dx.Scheme + "://" + dx.Host;
-                                                Console.WriteLine(xx.ToString());
+                                                bestMs = elapsedMs;
+                                                Uri uri = new Uri(url.ToString());
+                                                FastDomain = uri.Scheme + "://" + uri.Host;
+                                                Console.WriteLine(url.ToString());
                                                 Console.WriteLine("");
                                             }
                                         }
@@ -231,24 +230,24 @@ namespace SELDABEX
                             { }
                             // Reached after a match, after four misses, or after an exception, so
                             // the wait loop below can count down in every case.
-                            Interlocked.Decrement(ref n_Jsd);
+                            Interlocked.Decrement(ref probesLeft);
                         }
                         ));
                         // Background threads do not keep the process alive if it exits during a
                         // race.
-                        zdfc.IsBackground = true;
-                        zdfc.Start(urlf);
+                        probe.IsBackground = true;
+                        probe.Start(urlf);
                     }
                 }
                 catch { }
-                int m = 0;
-                // Sleeps at most nine times at 300 ms (about 2.7 s): on the tenth pass m reaches
-                // 10 and the loop breaks. It also stops early once a URL has matched or every
+                int waits = 0;
+                // Sleeps at most nine times at 300 ms (about 2.7 s): on the tenth pass waits
+                // reaches 10 and the loop breaks. It also stops early once a URL has matched or every
                 // probe has finished.
-                while (n_Jsd > 0 && zkurl == "")
+                while (probesLeft > 0 && firstUrl == "")
                 {
-                    m++;
-                    if (m < 10)
+                    waits++;
+                    if (waits < 10)
                     {
                         Thread.Sleep(300);
                     }
@@ -258,14 +257,14 @@ namespace SELDABEX
                     }
                 }
 
-                // Resets FastDomain to the host of zkurl, the first URL that matched. Probe
+                // Resets FastDomain to the host of firstUrl, the first URL that matched. Probe
                 // threads still running after this point can still replace it.
-                if (zkurl != "")
+                if (firstUrl != "")
                 {
                     try
                     {
-                        Uri dx = new Uri(zkurl);
-                        FastDomain = dx.Scheme + "://" + dx.Host;
+                        Uri uri = new Uri(firstUrl);
+                        FastDomain = uri.Scheme + "://" + uri.Host;
                     }
                     catch { }
                 }
@@ -289,17 +288,17 @@ namespace SELDABEX
                 // Adds the default test URLs only when no test URLs are present.
                 if (csurl.Count < 1) AddDefaultTestUrl();
                 int n = 0;
-                string zk;
+                string domain;
                 while (true)
                 {
                     n++;
-                    zk = FastDomain;
-                    if (control == 1 || zk == "")
+                    domain = FastDomain;
+                    if (control == 1 || domain == "")
                     {
                         TestResult(csurl);
                         return FastDomain;
                     }
-                    if (zk != "" || n >= control)
+                    if (domain != "" || n >= control)
                     {
                         break;
                     }
@@ -307,7 +306,7 @@ namespace SELDABEX
                     Thread.Sleep(500);
 
                 }
-                return zk;
+                return domain;
             }
             catch
             {
