@@ -559,9 +559,7 @@ namespace SELDABEX
         public static Stream FetchImageStream(string baseUri)
         {
             // Returns the raw response stream for baseUri, or null on any failure. The stream is
-            // still open when it is returned. The StreamReader is used only to reach its
-            // BaseStream, so no text is decoded.
-            Stream stream = null;
+            // still open when it is returned.
             HttpWebRequest Request = null;
             try
             {
@@ -569,7 +567,6 @@ namespace SELDABEX
                 try
                 {
                     ServicePointManager.DefaultConnectionLimit = int.MaxValue;
-                    string characterSet = "";
                     Request = WebRequest.Create(baseUri) as HttpWebRequest;
                     // Both timeouts here are 180 000 ms, longer than the 30 s connect timeout in
                     // FetchText.
@@ -593,8 +590,7 @@ namespace SELDABEX
                     catch { }
                     HttpWebResponse Response = (HttpWebResponse)Request.GetResponse();
 
-                    StreamReader sr = new StreamReader(Response.GetResponseStream(), System.Text.Encoding.GetEncoding("gbk"));
-                    return sr.BaseStream;
+                    return Response.GetResponseStream();
                 }
                 catch (WebException) { }
                 catch (Exception) { }
@@ -604,7 +600,7 @@ namespace SELDABEX
             {
 
             }
-            return stream;
+            return null;
         }
 
 
@@ -617,14 +613,14 @@ namespace SELDABEX
         public static List<Dictionary<string, Image>> get_Image_List()
         {
             List<Dictionary<string, Image>> dicList = new List<Dictionary<string, Image>>();
-            string zk = get_FastUrl(10);
+            string domain = get_FastUrl(10);
             try
             {
-                if (zk != "")
+                if (domain != "")
                 {
                     // A failed fetch returns a single line of error text, so no pair can be read
                     // and the list comes back empty.
-                    string images = FetchText(zk + "/exebangzhu/yczmgg.txt");
+                    string images = FetchText(domain + "/exebangzhu/yczmgg.txt");
                     string[] rows = images.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                     int n = 0;
                     // n steps by two over the lines. With 5 lines, the pairs (0,1) and (2,3) are
@@ -647,7 +643,7 @@ namespace SELDABEX
                         n++;
                         n++;
                     }
-                    dicList = glb.RandomSortList<Dictionary<string, Image>>(dicList);
+                    dicList = glb.RandomSortList(dicList);
                     return dicList;
                 }
                 return null;
@@ -674,9 +670,7 @@ namespace SELDABEX
         /// </summary>
         public static string GetWebAppVersion(string AppName, ref string UpUrl)
         {
-            string ver = "";
             string content = "";
-            string Url = "";
 
             // UpdateUriAddress is relative to FastDomain. If FastDomain is empty, the request
             // fails and returns a single error line, which the length check below turns into "".
@@ -687,16 +681,16 @@ namespace SELDABEX
 
             for (int n = 0; n < lines.Length; n++)
             {
-                string k = lines[n].Trim();
-                if (k.StartsWith(AppName + ","))
+                string line = lines[n].Trim();
+                if (line.StartsWith(AppName + ","))
                 {
                     // Empty fields are dropped by the split, so "A,,1.2,u" still gives the version
                     // "1.2" and the URL "u".
-                    string[] kk = k.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-                    if (kk.Length > 2)
+                    string[] fields = line.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                    if (fields.Length > 2)
                     {
-                        if (UpUrl != null) UpUrl = kk[2];
-                        return kk[1];
+                        if (UpUrl != null) UpUrl = fields[2];
+                        return fields[1];
                     }
                 }
             }
@@ -716,7 +710,6 @@ namespace SELDABEX
             get
             {
                 List<string> l = new List<string>();
-                string mResult = string.Empty;
                 IPHostEntry myHost = Dns.GetHostEntry(Dns.GetHostName());
                 foreach (IPAddress mIp in myHost.AddressList)
                 {
