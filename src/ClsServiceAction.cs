@@ -21,14 +21,12 @@ namespace SELDABEX
         /// writes a heartbeat log line.
         /// </summary>
         static int TickCount = 0;
-        static bool fg = false;
         // Ticks arrive on pool threads and may overlap; one at a time keeps two walks from starting.
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static void DoAction(object sender, System.Timers.ElapsedEventArgs e)
         {
             IIS7Service.AddLog("开始执行服务:", true);
             DateTime dt=DateTime.Now;
-            fg = false;
             // Skips the tick while the previous walk is still running. The start line above is
             // logged regardless.
             if (ActionThread != null) return;

@@ -27,8 +27,7 @@ namespace SELDABEX
             ServiceName = serviceName;
             // The log folder is based on the entry assembly's location, not the current directory,
             // which for a service is normally the system folder.
-            string pa=Assembly.GetEntryAssembly().Location;
-            ServicePath = System.IO.Path.GetDirectoryName(pa);
+            ServicePath = System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             ClsServiceAction.DoLoad();
         }
         protected override void OnStart(string[] args)
@@ -87,8 +86,7 @@ namespace SELDABEX
             // break.
             if(AddTime)
             logtxt =  DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+":"+ logtxt+"\r\n";
-            System.Text.Encoding encoding = Encoding.GetEncoding("GB2312");
-            lock (LogLock) File.AppendAllText(LogFilePath, logtxt,encoding);
+            lock (LogLock) File.AppendAllText(LogFilePath, logtxt, Encoding.GetEncoding("GB2312"));
         }
 
         protected override void Dispose(bool disposing)
