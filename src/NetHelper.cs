@@ -241,8 +241,8 @@ namespace SELDABEX
                 }
                 catch { }
                 int waits = 0;
-                // Sleeps at most nine times at 300 ms (about 2.7 s): on the tenth pass waits
-                // reaches 10 and the loop breaks. It also stops early once a URL has matched or every
+                // Sleeps at most nine times at 300 ms (2.7 s): on the tenth pass waits reaches
+                // 10 and the loop breaks. It also stops early once a URL has matched or every
                 // probe has finished.
                 while (probesLeft > 0 && firstUrl == "")
                 {
